@@ -26,8 +26,8 @@ namespace MyAirshipMod
         private static readonly FieldInfo s_groundEntityField = typeof(DynamicGroundEntityMb)
             .GetField("m_groundEntity", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        private static readonly string s_airshipId = AirshipData.AirshipId;
-        private static readonly string s_airshipHFFId = AirshipData.AirshipHFFId;
+        private static readonly string s_airshipId = AirshipData.AirshipT1Id.Value;
+        private static readonly string s_airshipHFFId = AirshipData.AirshipHFFId.Value;
         private static readonly ConditionalWeakTable<object, CacheEntry> s_protoCache = new ConditionalWeakTable<object, CacheEntry>();
 
         private sealed class CacheEntry { public bool Value; }
@@ -277,7 +277,7 @@ namespace MyAirshipMod
                     if (idProp != null)
                     {
                         object id = idProp.GetValue(groundEntity);
-                        if (id != null) return Convert.ToInt32(id);
+                        if (id != null) return ((Mafi.Core.Entities.EntityId)id).Value;
                     }
                 }
             }
@@ -388,8 +388,8 @@ namespace MyAirshipMod
     [HarmonyPatch(typeof(Mafi.Core.Entities.Dynamic.DynamicGroundEntity), "disruptSurfaceAt")]
     internal static class TerrainDisruptPatch
     {
-        private static readonly string s_airshipId = AirshipData.AirshipId;
-        private static readonly string s_airshipHFFId = AirshipData.AirshipHFFId;
+        private static readonly string s_airshipId = AirshipData.AirshipT1Id.Value;
+        private static readonly string s_airshipHFFId = AirshipData.AirshipHFFId.Value;
         
         private static bool Prefix(Mafi.Core.Entities.Dynamic.DynamicGroundEntity __instance)
         {

@@ -144,14 +144,14 @@ namespace MyAirshipMod
 			}
 		}
 
-		public static bool PortResolverPrefix(object __0, IoPort __1, ref ImmutableArray<ProductProto> __result)
+		public static bool PortResolverPrefix(IoPort __0, ref ImmutableArray<ProductProto> __result)
 		{
 			try
 			{
-				var storage = __0 as Storage;
+				var storage = __0.OwnerEntity as Storage;
 				if (storage != null && ((StaticEntityProto)storage.Prototype).Id == AirshipData.HelipadId)
 				{
-					return AirshipHQManager.GetPortProducts(storage, __1, ref __result);
+					return AirshipHQManager.GetPortProducts(storage, __0, ref __result);
 				}
 			}
 			catch

@@ -123,11 +123,11 @@ namespace MyAirshipMod
         {
             try
             {
-                if (db.TryGetProto<ProductProto>(Ids.Products.Diesel, out var diesel))
+                if (db.TryGetProto<ProductProto>(Mafi.Base.Ids.Products.Diesel, out var diesel))
                 {
                     s_dieselProto = diesel;
                 }
-                if (db.TryGetProto<ProductProto>(Ids.Products.Hydrogen, out var hydrogen))
+                if (db.TryGetProto<ProductProto>(Mafi.Base.Ids.Products.Hydrogen, out var hydrogen))
                 {
                     s_hydrogenProto = hydrogen;
                 }
