@@ -35,8 +35,8 @@ internal static class Helpers
 
     public static bool IsParked(Truck truck) => AirshipHQManager.IsAirshipParked(truck.Id.Value);
 
-    /// <summary>Ticks until the idle airship has been sent to a helipad and parked there.</summary>
-    public static void Park(Game game, Truck airship) => Assert.True(game.TickUntil(() => IsParked(airship), 3000), "airship not parked");
+    /// <summary>Ticks until the idle airship has been sent to a helipad, has arrived and is parked there.</summary>
+    public static void Park(Game game, Truck airship) => Assert.True(game.TickUntil(() => IsParked(airship) && !airship.HasJobs, 3000), "airship not parked");
 
     public static float DistanceInTiles(Truck truck, Storage building)
     {
