@@ -64,8 +64,6 @@ namespace Mafi
         }
 
         /// <summary>Creates a class, resolving each constructor parameter.</summary>
-        public T Instantiate<T>() => (T)Instantiate(typeof(T));
-
         private object Instantiate(Type type)
         {
             ConstructorInfo ctor = type.GetConstructors(BindingFlags.Public | BindingFlags.Instance)

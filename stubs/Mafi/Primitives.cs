@@ -3,18 +3,17 @@ using System;
 
 namespace Mafi
 {
-    public readonly struct Fix32 : IEquatable<Fix32>
+    public readonly struct Fix32
     {
         private readonly float m_value;
         private Fix32(float value) { m_value = value; }
         public static Fix32 FromInt(int value) => new Fix32(value);
         public static Fix32 FromFloat(float value) => new Fix32(value);
         public float ToFloat() => m_value;
-        public bool Equals(Fix32 other) => m_value == other.m_value;
         public override string ToString() => m_value.ToString("0.##");
     }
 
-    public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>
+    public readonly struct Quantity : IEquatable<Quantity>
     {
         public static readonly Quantity Zero = new Quantity(0);
         public readonly int Value;
@@ -31,7 +30,6 @@ namespace Mafi
         public bool Equals(Quantity other) => Value == other.Value;
         public override bool Equals(object obj) => obj is Quantity q && Equals(q);
         public override int GetHashCode() => Value;
-        public int CompareTo(Quantity other) => Value.CompareTo(other.Value);
         public override string ToString() => Value.ToString();
     }
 

@@ -68,7 +68,6 @@ namespace UnityEngine
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public int childCount => m_children.Count;
 
         public void SetParent(Transform newParent)
         {
@@ -134,7 +133,6 @@ namespace UnityEngine
         public int width { get; }
         public int height { get; }
         public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void Apply() { }
     }
 
