@@ -12,17 +12,20 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
+using Mafi.Core.PathFinding.Goals;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.SaveGame;
 using Mafi.Core.Terrain;
 using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Jobs;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity;
 using Mafi.Unity.Entities;
 using Mafi.Unity.Entities.Dynamic;
 using Mafi.Unity.Ui;
 using UnityEngine;
+using MyAirshipMod;
 using AirshipMod = MyAirshipMod.MyAirshipMod;
 
 public sealed class Game : IDisposable
@@ -111,6 +114,10 @@ public sealed class Game : IDisposable
     }
 
     public void Remove(IEntity entity) => Entities.Remove(entity);
+
+    /// <summary>Sends a truck to a tile, the way the mod sends its airships.</summary>
+    public void SendTo(Truck truck, int x, int y)
+        => truck.GoTo(new Tile2i(x, y), Resolver.Resolve<VehicleGoalsFactory>(), Resolver.Resolve<NavigateToJob.Factory>());
 
     public ProductProto Product(Proto.ID id) => ProtosDb.GetOrThrow<ProductProto>(id);
 

@@ -53,7 +53,7 @@ game.Tick(2);
 DrawAll();
 
 Console.WriteLine("== Tick until the idle airships are parked and refuelled; the truck drives off");
-game.Resolver.Resolve<Mafi.Core.Vehicles.Jobs.NavigateToJob.Factory>().EnqueueJob(truck, game.Resolver.Resolve<Mafi.Core.PathFinding.Goals.VehicleGoalsFactory>().CreateGoal(new Tile2i(10, 10)));
+game.SendTo(truck, 10, 10);
 game.TickUntil(() => AirshipHQManager.GetParkedCount(helipad.Id.Value) == 2 && t1.FuelTank.Value.Quantity.Value == 500 && hff.FuelTank.Value.Quantity.Value == 500, 5000);
 Console.WriteLine($"after {game.Ticks} ticks ({game.Ticks / 60} s): parked {AirshipHQManager.GetParkedCount(helipad.Id.Value)}/10");
 Console.WriteLine($"airship fuel: {t1} {t1.FuelTank.Value.Quantity} {t1.FuelTank.Value.Product}, {hff} {hff.FuelTank.Value.Quantity} {hff.FuelTank.Value.Product}");
@@ -64,7 +64,7 @@ DrawAll();
 
 Console.WriteLine("== Select the helipad");
 var inspector = game.Select(helipad);
-UiScheduleTick();
+Scheduler.Update(16);
 Console.WriteLine($"opened {inspector?.GetType().Name}, click sounds {game.Inspectors.ClickSound.PlayCount}, inspectors registered {game.Inspectors.ExistingInstances.Count}, mods given to the manager: {string.Join(",", game.Inspectors.Mods.Select(m => m.Name))}");
 PrintTree(((AirshipInspector)inspector).RootElement, "  ");
 
@@ -84,8 +84,6 @@ void DrawAll()
             + (prop == null ? "" : $", propellers {(prop.localRotation.Equals(UnityEngine.Quaternion.identity) ? "still" : "turning")}"));
     }
 }
-
-static void UiScheduleTick() => Scheduler.Update(16);
 
 static void PrintTree(VisualElement e, string indent)
 {

@@ -23,7 +23,7 @@ public class FlightTests
         Storage helipad = game.PlaceStorage(Helipad, 40, 40);
         Truck airship = game.PlaceTruck(T1, 10, 40);
         Truck truck = game.PlaceTruck(Vehicles.TruckT1, 10, 30);
-        SendTo(game, airship, 30, 40);
+        game.SendTo(airship, 30, 40);
         game.Render(airship);
         game.Tick(4);
         DynamicGroundEntityMb mb = game.Render(airship);
@@ -48,8 +48,8 @@ public class FlightTests
     {
         Truck airship = game.PlaceTruck(HFF, 10, 10);
         Truck truck = game.PlaceTruck(Vehicles.TruckT1, 10, 20);
-        SendTo(game, airship, 20, 10);
-        SendTo(game, truck, 20, 20);
+        game.SendTo(airship, 20, 10);
+        game.SendTo(truck, 20, 20);
         game.Tick(30);
         var terrain = game.Resolver.Resolve<TerrainManager>();
         return (terrain.IsDisrupted(new Mafi.Tile2i(15, 10)), terrain.IsDisrupted(new Mafi.Tile2i(15, 20)));

@@ -44,9 +44,6 @@ internal static class Helpers
         return MathF.Sqrt(dx * dx + dy * dy);
     }
 
-    public static void SendTo(Game game, Truck truck, int x, int y)
-        => truck.GoTo(new Tile2i(x, y), game.Resolver.Resolve<Mafi.Core.PathFinding.Goals.VehicleGoalsFactory>(), game.Resolver.Resolve<Mafi.Core.Vehicles.Jobs.NavigateToJob.Factory>());
-
     /// <summary>Every text the element and its children show, in order.</summary>
     public static string[] Texts(VisualElement e) => (e is Label l ? new[] { l.text } : new string[0]).Concat(e.Children().SelectMany(Texts)).ToArray();
 }

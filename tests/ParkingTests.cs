@@ -31,7 +31,7 @@ public class ParkingTests
         game.TickUntil(() => airship.IsNavigating, 2000);
         airship.CancelAllJobs();
         game.Tick(301);
-        SendTo(game, airship, 40, 40);
+        game.SendTo(airship, 40, 40);
         game.Tick(50);
         Assert.Equal(0f, DistanceInTiles(airship, helipad));
         Assert.False(IsParked(airship));
@@ -45,7 +45,7 @@ public class ParkingTests
         Truck airship = game.PlaceTruck(T1, 40, 40);
         Park(game, airship);
         game.TickUntil(() => game.Ticks % 60 == 58, 60);
-        SendTo(game, airship, 40, 100);
+        game.SendTo(airship, 40, 100);
         game.Tick(2);
         Assert.True(DistanceInTiles(airship, helipad) < 2f);
         Assert.False(IsParked(airship));
@@ -139,8 +139,8 @@ public class ParkingTests
     {
         using Game game = NewGame();
         Truck airship = game.PlaceTruck(HFF, 10, 10), truck = game.PlaceTruck(Vehicles.TruckT1, 10, 20);
-        SendTo(game, airship, 50, 10);
-        SendTo(game, truck, 50, 20);
+        game.SendTo(airship, 50, 10);
+        game.SendTo(truck, 50, 20);
         Assert.Equal((true, false), (airship.SkipNoMovementMonitoring(), truck.SkipNoMovementMonitoring()));
     }
 }
