@@ -23,6 +23,17 @@ public class ParkingTests
     }
 
     [Fact]
+    public void J7_AirshipFlyingPastTheNextCheckKeepsItsReservationAndParks()
+    {
+        using Game game = NewGame();
+        Storage helipad = game.PlaceStorage(Helipad, 70, 40);
+        Truck airship = game.PlaceTruck(T1, 20, 40);
+        game.TickUntil(() => airship.IsNavigating, 2000);
+        game.Tick(121);
+        Assert.Equal((0f, true), (DistanceInTiles(airship, helipad), IsParked(airship)));
+    }
+
+    [Fact]
     public void J7_ReservationIsDroppedAfter300TicksWithoutArriving()
     {
         using Game game = NewGame();
@@ -90,6 +101,19 @@ public class ParkingTests
         game.Tick(2 * 60);
         Assert.True(airship.Cargo.IsEmpty);
         Assert.Equal((40, 0), (near.GetQuantityOf(game.Product(Products.IronPlate)).Value, far.GetQuantityOf(game.Product(Products.IronPlate)).Value));
+    }
+
+    [Fact]
+    public void J11_CargoStaysOnTheAirshipWhenTheNearestStorageHasNoRoom()
+    {
+        using Game game = NewGame();
+        Storage unit = game.PlaceStorage(Unit, 30, 40);
+        var plates = game.Product(Products.IronPlate);
+        unit.StoreProduct(plates.WithQuantity(new Quantity(170)));
+        Truck airship = game.PlaceTruck(T1, 20, 40);
+        airship.Cargo.Add(plates.WithQuantity(new Quantity(40)));
+        game.Tick(62 * 60);
+        Assert.Equal((40, 170), (airship.Cargo.GetQuantityOf(plates).Value, unit.GetQuantityOf(plates).Value));
     }
 
     /// <summary>A parked airship, then ten parked checks (every 1800 ticks) that find nowhere for it to go.</summary>

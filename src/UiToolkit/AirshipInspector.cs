@@ -474,10 +474,10 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
                 if (resolver != null)
                 {
                     Type rType = resolver.GetType();
-                    MethodInfo? resolveEntities = rType.GetMethod("Resolve", new Type[] { typeof(IEntitiesManager) });
-                    if (resolveEntities != null) m_entitiesManager = (IEntitiesManager)resolveEntities.Invoke(resolver, null)!;
-                    MethodInfo? resolveProtos = rType.GetMethod("Resolve", new Type[] { typeof(ProtosDb) });
-                    if (resolveProtos != null) m_protosDb = (ProtosDb)resolveProtos.Invoke(resolver, null)!;
+                    MethodInfo? resolveEntities = rType.GetMethod("Resolve", new Type[] { typeof(Type) });
+                    if (resolveEntities != null) m_entitiesManager = (IEntitiesManager)resolveEntities.Invoke(resolver, new object[] { typeof(IEntitiesManager) })!;
+                    MethodInfo? resolveProtos = rType.GetMethod("Resolve", new Type[] { typeof(Type) });
+                    if (resolveProtos != null) m_protosDb = (ProtosDb)resolveProtos.Invoke(resolver, new object[] { typeof(ProtosDb) })!;
                 }
             }
         }

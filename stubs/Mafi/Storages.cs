@@ -81,8 +81,12 @@ namespace Mafi.Core.Buildings.Storages
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CouldReceiveAnyProduct() => IsEnabled && CurrentQuantity < Capacity;
 
-        /// <summary>Unloading of a truck's cargo into the storage.</summary>
-        public void StoreProduct(ProductQuantity pq) => m_stored[pq.Product] = GetQuantityOf(pq.Product) + pq.Quantity;
+        /// <summary>Unloading of a truck's cargo into the storage; a quantity that does not fit is refused.</summary>
+        public void StoreProduct(ProductQuantity pq)
+        {
+            if (pq.Quantity > Capacity - CurrentQuantity) throw new InvalidOperationException($"{pq.Quantity} {pq.Product} does not fit");
+            m_stored[pq.Product] = GetQuantityOf(pq.Product) + pq.Quantity;
+        }
     }
 
     public sealed class Storage : StorageBase, IEntityWithSimpleLogisticsControl, IEntityWithAllowedTruckGroups

@@ -494,7 +494,7 @@ namespace MyAirshipMod
         {
             try
             {
-                if (truck.HasJobs || truck.IsNavigating)
+                if (s_parked[truckId].IsParked && (truck.HasJobs || truck.IsNavigating))
                 {
                     ReleaseAirship(truckId);
                     Log.Info($"[MyAirshipMod] Airship {truckId} received new task, released from helipad");
@@ -835,12 +835,13 @@ namespace MyAirshipMod
                     var qObj = getQuantityOfMethod.Invoke(cargo, new object[] { product });
                     if (!(qObj is Quantity q) || !q.IsPositive) continue;
 
-                    removeExactly.Invoke(cargo, new object[] { product, q });
-                    
                     if (!StoreProductToEntity(nearestStorage, product, q))
                     {
                         Log.Warning($"[MyAirshipMod] Failed to unload cargo {product.Id} from airship {truck.Id.Value}");
+                        continue;
                     }
+                    
+                    removeExactly.Invoke(cargo, new object[] { product, q });
                 }
             }
             catch (Exception ex)
