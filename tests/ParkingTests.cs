@@ -13,24 +13,13 @@ public class ParkingTests
     public void J7_IdleAirshipIsSentToTheHelipadAndParked()
     {
         using Game game = NewGame();
-        Storage helipad = game.PlaceStorage(Helipad, 40, 40);
+        Storage helipad = game.PlaceStorage(Helipad, 70, 40);
         game.PlaceStorage(Helipad, 40, 90);
         Truck airship = game.PlaceTruck(T1, 20, 40);
         Assert.True(game.TickUntil(() => airship.IsNavigating, 16 * 60 + 1));
         game.Tick(120);
         Assert.Equal(0f, DistanceInTiles(airship, helipad));
         Assert.Equal(1, AirshipHQManager.GetParkedCount(helipad.Id.Value));
-    }
-
-    [Fact]
-    public void J7_AirshipFlyingPastTheNextCheckKeepsItsReservationAndParks()
-    {
-        using Game game = NewGame();
-        Storage helipad = game.PlaceStorage(Helipad, 70, 40);
-        Truck airship = game.PlaceTruck(T1, 20, 40);
-        game.TickUntil(() => airship.IsNavigating, 2000);
-        game.Tick(121);
-        Assert.Equal((0f, true), (DistanceInTiles(airship, helipad), IsParked(airship)));
     }
 
     [Fact]

@@ -474,10 +474,9 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
                 if (resolver != null)
                 {
                     Type rType = resolver.GetType();
-                    MethodInfo? resolveEntities = rType.GetMethod("Resolve", new Type[] { typeof(Type) });
-                    if (resolveEntities != null) m_entitiesManager = (IEntitiesManager)resolveEntities.Invoke(resolver, new object[] { typeof(IEntitiesManager) })!;
-                    MethodInfo? resolveProtos = rType.GetMethod("Resolve", new Type[] { typeof(Type) });
-                    if (resolveProtos != null) m_protosDb = (ProtosDb)resolveProtos.Invoke(resolver, new object[] { typeof(ProtosDb) })!;
+                    MethodInfo? resolve = rType.GetMethod("Resolve", new Type[] { typeof(Type) });
+                    if (resolve != null) m_entitiesManager = (IEntitiesManager)resolve.Invoke(resolver, new object[] { typeof(IEntitiesManager) })!;
+                    if (resolve != null) m_protosDb = (ProtosDb)resolve.Invoke(resolver, new object[] { typeof(ProtosDb) })!;
                 }
             }
         }
