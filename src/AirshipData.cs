@@ -173,10 +173,10 @@ namespace MyAirshipMod {
                     harmony.Patch(getter.GetGetMethod(), prefix: new HarmonyLib.HarmonyMethod(prefix));
                 }
 
-                var mIa = typeof(Mafi.Core.Vehicles.Trucks.Truck).GetMethod("IsAvailableToBalanceCargo", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                if (mIa != null) {
+                var isAvailableMethod = typeof(Mafi.Core.Vehicles.Trucks.Truck).GetMethod("IsAvailableToBalanceCargo", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                if (isAvailableMethod != null) {
                     var prefix2 = typeof(AirshipFreezePatch).GetMethod(nameof(IsAvailableToBalanceCargo_Prefix), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-                    harmony.Patch(mIa, prefix: new HarmonyLib.HarmonyMethod(prefix2));
+                    harmony.Patch(isAvailableMethod, prefix: new HarmonyLib.HarmonyMethod(prefix2));
                 }
             } catch (Exception) {
             }

@@ -26,7 +26,7 @@ namespace MyAirshipMod
         private static readonly FieldInfo s_groundEntityField = typeof(DynamicGroundEntityMb)
             .GetField("m_groundEntity", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        private static readonly string s_airshipId = AirshipData.AirshipT1Id.Value;
+        private static readonly string s_airshipT1Id = AirshipData.AirshipT1Id.Value;
         private static readonly string s_airshipHFFId = AirshipData.AirshipHFFId.Value;
         private static readonly ConditionalWeakTable<object, CacheEntry> s_protoCache = new ConditionalWeakTable<object, CacheEntry>();
 
@@ -166,12 +166,12 @@ namespace MyAirshipMod
         /// 更新螺旋桨动画，根据飞艇速度调整旋转速度。
         /// 使用 vehicleId 作为状态键，确保飞艇重启任务后螺旋桨状态正确。
         /// </summary>
-        private static void UpdatePropellers(DynamicGroundEntityMb __instance, float speed)
+        private static void UpdatePropellers(DynamicGroundEntityMb mb, float speed)
         {
             try
             {
                 // 使用车辆ID作为键
-                int vehicleId = GetVehicleId(__instance);
+                int vehicleId = GetVehicleId(mb);
                 
                 // 如果飞艇已停靠，停止螺旋桨
                 if (AirshipHQManager.IsAirshipParked(vehicleId))
@@ -188,7 +188,7 @@ namespace MyAirshipMod
                     s_airshipStates[vehicleId] = state;
                 }
 
-                GameObject airship = __instance.gameObject;
+                GameObject airship = mb.gameObject;
                 
                 // 初始化：查找螺旋桨桨叶
                 if (!state.IsInitialized)
@@ -296,14 +296,14 @@ namespace MyAirshipMod
                 object proto = GetProto(groundEntity);
                 if (proto == null) return false;
 
-                CacheEntry cac;
-                if (!s_protoCache.TryGetValue(proto, out cac))
+                CacheEntry entry;
+                if (!s_protoCache.TryGetValue(proto, out entry))
                 {
-                    cac = new CacheEntry();
-                    cac.Value = JudgeProto(proto);
-                    s_protoCache.Add(proto, cac);
+                    entry = new CacheEntry();
+                    entry.Value = IsAirshipProto(proto);
+                    s_protoCache.Add(proto, entry);
                 }
-                return cac.Value;
+                return entry.Value;
             }
             catch (Exception ex)
             {
@@ -336,7 +336,7 @@ namespace MyAirshipMod
             return null;
         }
 
-        private static bool JudgeProto(object proto)
+        private static bool IsAirshipProto(object proto)
         {
             try
             {
@@ -352,7 +352,7 @@ namespace MyAirshipMod
                             if (id != null)
                             {
                                 string idStr = id.ToString();
-                                return idStr == s_airshipId || idStr == s_airshipHFFId;
+                                return idStr == s_airshipT1Id || idStr == s_airshipHFFId;
                             }
                             return false;
                         }
@@ -365,7 +365,7 @@ namespace MyAirshipMod
                             if (id != null)
                             {
                                 string idStr = id.ToString();
-                                return idStr == s_airshipId || idStr == s_airshipHFFId;
+                                return idStr == s_airshipT1Id || idStr == s_airshipHFFId;
                             }
                             return false;
                         }
@@ -376,7 +376,7 @@ namespace MyAirshipMod
             }
             catch (Exception ex)
             {
-                Mafi.Log.Error("[MyAirshipMod] JudgeProto exception: " + ex.Message);
+                Mafi.Log.Error("[MyAirshipMod] IsAirshipProto exception: " + ex.Message);
                 return false;
             }
         }
@@ -388,7 +388,7 @@ namespace MyAirshipMod
     [HarmonyPatch(typeof(Mafi.Core.Entities.Dynamic.DynamicGroundEntity), "disruptSurfaceAt")]
     internal static class TerrainDisruptPatch
     {
-        private static readonly string s_airshipId = AirshipData.AirshipT1Id.Value;
+        private static readonly string s_airshipT1Id = AirshipData.AirshipT1Id.Value;
         private static readonly string s_airshipHFFId = AirshipData.AirshipHFFId.Value;
         
         private static bool Prefix(Mafi.Core.Entities.Dynamic.DynamicGroundEntity __instance)
@@ -410,7 +410,7 @@ namespace MyAirshipMod
                             if (id != null)
                             {
                                 string idStr = id.ToString();
-                                if (idStr == s_airshipId || idStr == s_airshipHFFId)
+                                if (idStr == s_airshipT1Id || idStr == s_airshipHFFId)
                                 {
                                     return false; // Skip terrain disruption for Airship
                                 }
@@ -426,7 +426,7 @@ namespace MyAirshipMod
                             if (id != null)
                             {
                                 string idStr = id.ToString();
-                                if (idStr == s_airshipId || idStr == s_airshipHFFId)
+                                if (idStr == s_airshipT1Id || idStr == s_airshipHFFId)
                                 {
                                     return false; // Skip terrain disruption for Airship
                                 }

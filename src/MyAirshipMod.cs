@@ -78,8 +78,8 @@ namespace MyAirshipMod {
 
     internal static class UnreachableWarningPatch {
         private const string TypeName = "Mafi.Core.Terrain.Designation.UnreachableTerrainDesignationsManager+UnreachableEntityData";
-        private static FieldInfo s_entityF;
-        private static FieldInfo s_notifF;
+        private static FieldInfo s_entityField;
+        private static FieldInfo s_notificatorField;
         private static bool s_ready;
 
         public static void TryApply(Harmony harmony) {
@@ -87,9 +87,9 @@ namespace MyAirshipMod {
                 var tEntityData = AccessTools.TypeByName(TypeName);
                 if (tEntityData == null) { Log.Warning("[MyAirshipMod] unreachable-warning: type not found, skipping"); return; }
                 var mUpdateNotification = AccessTools.Method(tEntityData, "updateNotification");
-                s_entityF = AccessTools.Field(tEntityData, "Entity");
-                s_notifF = AccessTools.Field(tEntityData, "m_notificator");
-                if (mUpdateNotification == null || s_entityF == null || s_notifF == null) {
+                s_entityField = AccessTools.Field(tEntityData, "Entity");
+                s_notificatorField = AccessTools.Field(tEntityData, "m_notificator");
+                if (mUpdateNotification == null || s_entityField == null || s_notificatorField == null) {
                     Log.Warning("[MyAirshipMod] unreachable-warning: member not found, skipping"); return;
                 }
                 harmony.Patch(mUpdateNotification,
@@ -106,7 +106,7 @@ namespace MyAirshipMod {
                 if (!s_ready) return true;
                 if (!AirshipHQManager.HasAirshipAliveRecently()) return true;
 
-                var entity = s_entityF.GetValue(__instance);
+                var entity = s_entityField.GetValue(__instance);
                 if (!(entity is IStaticEntity)) return true;
 
                 var building = entity as IEntityWithAllowedTruckGroups;
@@ -118,9 +118,9 @@ namespace MyAirshipMod {
                     }
                 }
 
-                var n = (Mafi.Core.Notifications.EntityNotificator)s_notifF.GetValue(__instance);
+                var n = (Mafi.Core.Notifications.EntityNotificator)s_notificatorField.GetValue(__instance);
                 n.NotifyIff(false, (IEntity)entity);
-                s_notifF.SetValue(__instance, n);
+                s_notificatorField.SetValue(__instance, n);
                 return false;
             } catch {
                 return true;

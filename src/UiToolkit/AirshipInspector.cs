@@ -382,19 +382,19 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
     };
 
     // ── Reflection access to inner ProgressBar ──────────────────────────
-    private static FieldInfo? s_progressBarMField;
+    private static FieldInfo? s_innerBarField;
 
     private static void ApplyFuelBarGradient(Mafi.Unity.Ui.Library.ProgressBar bar, int pct)
     {
         try
         {
-            if (s_progressBarMField == null)
+            if (s_innerBarField == null)
             {
-                s_progressBarMField = typeof(Mafi.Unity.Ui.Library.ProgressBar).GetField("m_bar", BindingFlags.NonPublic | BindingFlags.Instance);
+                s_innerBarField = typeof(Mafi.Unity.Ui.Library.ProgressBar).GetField("m_bar", BindingFlags.NonPublic | BindingFlags.Instance);
             }
-            if (s_progressBarMField != null)
+            if (s_innerBarField != null)
             {
-                object? barObj = s_progressBarMField.GetValue(bar);
+                object? barObj = s_innerBarField.GetValue(bar);
                 if (barObj is UiComponent inner)
                 {
                     float t = UnityEngine.Mathf.Clamp01(pct / 100f);

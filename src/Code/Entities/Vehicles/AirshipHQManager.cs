@@ -1198,11 +1198,11 @@ namespace MyAirshipMod
                 Quantity fuelAmount = new Quantity(REFUEL_AMOUNT).Min(source.Quantity);
                 if (fuelAmount.Value <= 0) return;
 
-                Quantity added = truck.AddFuelAsMuchAs(source.Product.WithQuantity(fuelAmount));
-                Quantity wasted = fuelAmount - added;
-                if (wasted.IsPositive)
+                Quantity excess = truck.AddFuelAsMuchAs(source.Product.WithQuantity(fuelAmount));
+                Quantity added = fuelAmount - excess;
+                if (added.IsPositive)
                 {
-                    source.RemoveExactly(wasted);
+                    source.RemoveExactly(added);
                 }
             }
             catch (Exception ex)
