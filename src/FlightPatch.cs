@@ -84,12 +84,12 @@ namespace MyAirshipMod
                 Vector3 future = (Vector3)s_futurePosField.GetValue(__instance);
 
                 // 检查飞艇是否接近任何直升机停机坪
-                float airshipY = 50f; // 默认高度
+                float airshipY = AirshipData.FLIGHT_HEIGHT; // 默认高度
                 
                 // 如果飞艇接近任何直升机停机坪，降低到地面高度
                 if (IsNearHelipad(future))
                 {
-                    airshipY = 43f; // 靠近停机坪时降低
+                    airshipY = AirshipData.HOVER_HEIGHT; // 靠近停机坪时降低
                 }
                 
                 // 如果飞艇接近任何直升机停机坪，强制降低到停机坪高度

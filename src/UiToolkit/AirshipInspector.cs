@@ -79,7 +79,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
         InitManagers();
 
         // Count label
-        _countLabel = new Label(BuildCountText(0, 10));
+        _countLabel = new Label(BuildCountText(0, AirshipHQManager.MAX_PARKING_SLOTS));
         _countLabel.FontSize(18);
         _countLabel.RootElement.style.unityTextAlign = new StyleEnum<TextAnchor>(TextAnchor.MiddleCenter);
         _countLabel.RootElement.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);
@@ -216,8 +216,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
     private void UpdateLiveValues(int eid)
     {
         int parked = AirshipHQManager.GetParkedCount(eid);
-        int max = 10;
-        _countLabel.Value(BuildCountText(parked, max));
+        _countLabel.Value(BuildCountText(parked, AirshipHQManager.MAX_PARKING_SLOTS));
     }
 
     private void UpdateFuelValues(int eid)

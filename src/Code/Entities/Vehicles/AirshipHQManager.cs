@@ -90,7 +90,7 @@ namespace MyAirshipMod
         private const int DETECT_INTERVAL_TICKS = 60;
         private const int PARKED_CHECK_INTERVAL_TICKS = 1800;
         private const int REFUEL_AMOUNT = 5;
-        private const int MAX_PARKING_SLOTS = 10;
+        internal const int MAX_PARKING_SLOTS = 10;
         private const float STORAGE_SEND_COOLDOWN = 300f;
 
         public AirshipHQManager(
@@ -1365,7 +1365,7 @@ namespace MyAirshipMod
             {
                 return data.MaxAllowed;
             }
-            else return 10;
+            else return MAX_PARKING_SLOTS;
         }
 
         public static HqFuelState GetFuelState(int hqEntityId)
