@@ -33,12 +33,10 @@ namespace MyAirshipMod
 		{
 			try
 			{
-				var storageType = typeof(Storage);
-				var baseType = storageType.BaseType;
-				var iEntityWithPortsType = typeof(IEntityWithPorts);
-				if (baseType != null && iEntityWithPortsType != null)
+				var baseType = typeof(Storage).BaseType;
+				if (baseType != null)
 				{
-					var map = baseType.GetInterfaceMap(iEntityWithPortsType);
+					var map = baseType.GetInterfaceMap(typeof(IEntityWithPorts));
 					for (int i = 0; i < map.InterfaceMethods.Length; i++)
 					{
 						if (map.InterfaceMethods[i].Name.Contains("ReceiveAsMuchAs"))
@@ -63,8 +61,7 @@ namespace MyAirshipMod
 		{
 			try
 			{
-				var storageType = typeof(Storage);
-				var baseType = storageType.BaseType;
+				var baseType = typeof(Storage).BaseType;
 				if (baseType == null) return;
 
 				// Find the interface that contains CouldReceive (likely a nested interface)
@@ -149,7 +146,7 @@ namespace MyAirshipMod
 			try
 			{
 				var storage = __0.OwnerEntity as Storage;
-				if (storage != null && ((StaticEntityProto)storage.Prototype).Id == AirshipData.HelipadId)
+				if (storage != null && storage.Prototype.Id == AirshipData.HelipadId)
 				{
 					return AirshipHQManager.GetPortProducts(storage, __0, ref __result);
 				}
@@ -165,7 +162,7 @@ namespace MyAirshipMod
 			try
 			{
 				var storage = __instance as Storage;
-				if (storage != null && ((StaticEntityProto)storage.Prototype).Id == AirshipData.HelipadId)
+				if (storage != null && storage.Prototype.Id == AirshipData.HelipadId)
 				{
 					return AirshipHQManager.HandlePortCouldReceive(storage, ref __result);
 				}
@@ -181,7 +178,7 @@ namespace MyAirshipMod
 			try
 			{
 				var storage = __instance as Storage;
-				if (storage != null && ((StaticEntityProto)storage.Prototype).Id == AirshipData.HelipadId)
+				if (storage != null && storage.Prototype.Id == AirshipData.HelipadId)
 				{
 					return AirshipHQManager.HandlePortReceive(storage, pq, ref __result);
 				}

@@ -112,9 +112,9 @@ namespace MyAirshipMod {
                 var building = entity as IEntityWithAllowedTruckGroups;
                 if (building != null) {
                     var ag = AirshipData.s_airshipGroup;
-                    if (((Proto)ag) != null) {
+                    if (ag != null) {
                         var groups = building.AllowedTruckGroups;
-                        if (groups != null && ((IReadOnlyCollection<VehicleGroupProto>)groups).Count > 0 && !groups.Contains(ag)) return true;
+                        if (groups != null && groups.Count > 0 && !groups.Contains(ag)) return true;
                     }
                 }
 

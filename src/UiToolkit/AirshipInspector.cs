@@ -104,7 +104,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
                 StaticEntityProto? proto = entity.Prototype;
                 if (proto == null || proto.Id != AirshipData.HelipadId) return;
 
-                int eid = ((IEntity)entity).Id.Value;
+                int eid = entity.Id.Value;
                 UpdateLiveValues(eid);
                 UpdateFuelValues(eid);
                 UpdateParkedList(eid);
@@ -159,7 +159,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
             Mafi.Unity.Ui.Library.ProgressBar bar = new Mafi.Unity.Ui.Library.ProgressBar();
             bar.Value(0.Percent());
             bar.RootElement.style.flexGrow = new StyleFloat(1f);
-            row.Add((UiComponent)bar);
+            row.Add(bar);
 
             // Qty label (build without variables since LocStrFormatted doesn't support Args)
             Label qtyLabel = new Label(LocalizationManager.CreateAlreadyLocalizedStr(
@@ -170,7 +170,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
             row.Add(qtyLabel);
 
             _fuelRows.Add(new FuelRow { Key = fi.Key, Bar = bar, QtyLabel = qtyLabel, NameLabel = nameLabel });
-            items.Add((UiComponent)row);
+            items.Add(row);
         }
 
         _fuelPanel = AddPanelWithHeader(items.ToArray());
@@ -198,7 +198,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
         hdr.RootElement.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);
         hdr.RootElement.style.marginBottom = new StyleLength(4f);
         hdr.RootElement.style.color = new StyleColor(new Color(0.8f, 0.8f, 0.8f));
-        items.Add((UiComponent)hdr);
+        items.Add(hdr);
 
         _parkedPanel = AddPanelWithHeader(items.ToArray());
         _parkedPanel.Title(Loc("Parked Airships"));
@@ -207,7 +207,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
     // ── Refresh helpers ────────────────────────────────────────────────
     private void Refresh(IStaticEntity entity)
     {
-        int eid = ((IEntity)entity).Id.Value;
+        int eid = entity.Id.Value;
         UpdateLiveValues(eid);
         UpdateFuelValues(eid);
         UpdateParkedList(eid);
@@ -242,7 +242,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
             {
                 try
                 {
-                    FieldInfo? capField = ((object)buf).GetType().GetField("m_capacity", BindingFlags.NonPublic | BindingFlags.Instance);
+                    FieldInfo? capField = buf.GetType().GetField("m_capacity", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (capField != null)
                     {
                         Quantity cq = (Quantity)capField.GetValue(buf);
@@ -275,7 +275,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
                 Mafi.Tile2f pos2 = truck.Position2f;
                 var inspEntity = (IStaticEntity?)base.Entity;
                 if (inspEntity == null) continue;
-                Mafi.Tile2f helipadPos = ((IEntityWithPosition)inspEntity).Position2f;
+                Mafi.Tile2f helipadPos = inspEntity.Position2f;
                 float dx = pos2.X.ToFloat() - helipadPos.X.ToFloat();
                 float dy = pos2.Y.ToFloat() - helipadPos.Y.ToFloat();
                 float distSq = dx * dx + dy * dy;
@@ -309,25 +309,25 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
         r.NameLabel = new Label(LocalizationManager.CreateAlreadyLocalizedStr("AIRSHIP_PARKED_NAME", "").AsFormatted);
         r.NameLabel.FontSize(12);
         r.NameLabel.MinWidth(new Px(80f));
-        r.Row.Add((UiComponent)r.NameLabel);
+        r.Row.Add(r.NameLabel);
 
         r.FuelBar = new Mafi.Unity.Ui.Library.ProgressBar();
         r.FuelBar.Value(0.Percent());
         r.FuelBar.RootElement.style.flexGrow = new StyleFloat(1f);
         r.FuelBar.RootElement.style.height = new StyleLength((float)new Px(16f));
-        r.Row.Add((UiComponent)r.FuelBar);
+        r.Row.Add(r.FuelBar);
 
         r.FuelLabel = new Label(LocalizationManager.CreateAlreadyLocalizedStr("AIRSHIP_PARKED_FUEL", "").AsFormatted);
         r.FuelLabel.FontSize(12);
         r.FuelLabel.MinWidth(new Px(60f));
         r.FuelLabel.RootElement.style.unityTextAlign = new StyleEnum<TextAnchor>(TextAnchor.MiddleRight);
-        r.Row.Add((UiComponent)r.FuelLabel);
+        r.Row.Add(r.FuelLabel);
 
         r.StatusLabel = new Label(LocalizationManager.CreateAlreadyLocalizedStr("AIRSHIP_PARKED_STATUS", "").AsFormatted);
         r.StatusLabel.FontSize(12);
         r.StatusLabel.MinWidth(new Px(60f));
         r.StatusLabel.RootElement.style.unityTextAlign = new StyleEnum<TextAnchor>(TextAnchor.MiddleRight);
-        r.Row.Add((UiComponent)r.StatusLabel);
+        r.Row.Add(r.StatusLabel);
 
         _parkedPanel.RootElement.Add(r.Row.RootElement);
         return r;
@@ -348,9 +348,9 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
     {
         try
         {
-            PropertyInfo? fuelTankProp = ((object)truck).GetType().GetProperty("FuelTank", BindingFlags.Public | BindingFlags.Instance);
+            PropertyInfo? fuelTankProp = truck.GetType().GetProperty("FuelTank", BindingFlags.Public | BindingFlags.Instance);
             if (fuelTankProp != null) return fuelTankProp.GetValue(truck);
-            FieldInfo? fuelTankField = ((object)truck).GetType().GetField("m_fuelTank", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo? fuelTankField = truck.GetType().GetField("m_fuelTank", BindingFlags.NonPublic | BindingFlags.Instance);
             if (fuelTankField != null) return fuelTankField.GetValue(truck);
         }
         catch { }

@@ -34,7 +34,7 @@ internal sealed class AirshipHqOutputPriorityProvider : IOutputBufferPriorityPro
 		{
 			return;
 		}
-		writer.EnqueueDataSerialization((object)value, s_serializeDataDelayedAction);
+		writer.EnqueueDataSerialization(value, s_serializeDataDelayedAction);
 	}
 
 	public static AirshipHqOutputPriorityProvider Deserialize(BlobReader reader)
@@ -44,7 +44,7 @@ internal sealed class AirshipHqOutputPriorityProvider : IOutputBufferPriorityPro
 		{
 			return airshipHqOutputPriorityProvider;
 		}
-		reader.EnqueueDataDeserialization((object)airshipHqOutputPriorityProvider, s_deserializeDataDelayedAction);
+		reader.EnqueueDataDeserialization(airshipHqOutputPriorityProvider, s_deserializeDataDelayedAction);
 		return airshipHqOutputPriorityProvider;
 	}
 

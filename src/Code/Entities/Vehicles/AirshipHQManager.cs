@@ -1181,10 +1181,7 @@ namespace MyAirshipMod
                     "Product", BindingFlags.Public | BindingFlags.Instance);
                 if (productProp == null) return;
                 
-                var productObj = productProp.GetValue(fuelTank);
-                if (productObj == null) return;
-
-                var product = productObj as ProductProto;
+                var product = productProp.GetValue(fuelTank) as ProductProto;
                 if (product == null) return;
 
                 ProductBuffer source = null;
