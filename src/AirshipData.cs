@@ -3,7 +3,7 @@ using Mafi;
 using Mafi.Base;
 using Mafi.Base.Ids;
 using Mafi.Core.Buildings.Assemblers;
-using Mafi.Core.Buildings.Storage;
+using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
