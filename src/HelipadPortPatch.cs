@@ -4,7 +4,6 @@ using System.Reflection;
 using Mafi;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
-using Mafi.Core.Entities.Static;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
