@@ -39,6 +39,7 @@ namespace MyAirshipMod
             public Transform PropellerR;  // 右侧螺旋桨桨叶
             public float PropellerAngle;  // 当前螺旋桨旋转角度
             public bool IsInitialized;    // 是否已初始化（已查找螺旋桨）
+            public GameObject Model;      // 查找螺旋桨时的模型（重建后需重新查找）
         }
         
         // 使用 vehicleId 作为键，因为 Mb 在飞行过程中可能会被重建
@@ -113,7 +114,7 @@ namespace MyAirshipMod
                 // Orientation follows travel direction on the horizontal plane.
                 Vector3 horiz = future - current;
                 horiz.y = 0f;
-                Quaternion rotation = Quaternion.LookRotation(Vector3.forward, Vector3.up);
+                Quaternion rotation = (Quaternion)s_currentRotField.GetValue(__instance);
                 if (horiz.magnitude > 0.1f)
                 {
                     rotation = Quaternion.LookRotation(horiz, Vector3.up);
@@ -191,8 +192,9 @@ namespace MyAirshipMod
                 GameObject airship = mb.gameObject;
                 
                 // 初始化：查找螺旋桨桨叶
-                if (!state.IsInitialized)
+                if (!state.IsInitialized || state.Model != airship)
                 {
+                    state.Model = airship;
                     state.PropellerL = FindChild(airship.transform, "Propeller_1B_L");
                     state.PropellerR = FindChild(airship.transform, "Propeller_1B_R");
                     state.IsInitialized = true;

@@ -5,6 +5,8 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Terrain;
 using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity;
+using Mafi.Unity.Entities;
 using Mafi.Unity.Entities.Dynamic;
 using MyAirshipMod;
 using UnityEngine;
@@ -40,8 +42,16 @@ public class FlightTests
         game.Render(airship);
         mb = game.Render(airship);
         Assert.Equal(43f, mb.transform.position.y);
+        facing = mb.transform.rotation * Vector3.forward;
+        Assert.Equal((1f, 0f), ((float)System.Math.Round(facing.x, 3), (float)System.Math.Round(facing.z, 3)));
         Assert.Equal(Quaternion.identity, Propeller(mb, "Propeller_1B_L").localRotation);
         Assert.Equal(Quaternion.identity, Propeller(mb, "Propeller_1B_R").localRotation);
+
+        game.SendTo(airship, 10, 40);
+        Assert.True(game.TickUntil(() => !IsParked(airship), 100));
+        var rebuilt = (DynamicGroundEntityMb)EntityMb.CreateFor(airship, game.Resolver.Resolve<AssetsDb>());
+        rebuilt.RenderFrame(1f / 60f);
+        Assert.NotEqual(Quaternion.identity, Propeller(rebuilt, "Propeller_1B_L").localRotation);
     }
 
     private static (bool airship, bool truck) Disrupted(Game game)
