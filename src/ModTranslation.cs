@@ -75,7 +75,8 @@ namespace MyAirshipMod
 
 		private static string Unescape(string s)
 		{
-			return s.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\t", "\t");
+			return System.Text.RegularExpressions.Regex.Replace(s, "\\\\([\"\\\\nt])",
+				m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
 		}
 
 		private static void AddRange(this Dictionary<string, string> dict, Dictionary<string, string> other)

@@ -61,6 +61,21 @@ public class ModTests
     }
 
     [Fact]
+    public void J1_AnEscapedBackslashInATranslationStaysABackslash()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(root, "translations"));
+        File.WriteAllText(Path.Combine(root, "translations", "en.json"), "{ \"Parked\": \"C:\\\\new\\\\tmp \\\"x\\\"\\tdone\" }");
+        FieldInfo initialized = typeof(ModTranslation).GetField("s_initialized", BindingFlags.NonPublic | BindingFlags.Static);
+        initialized.SetValue(null, false);
+        ModTranslation.Initialize(root);
+        initialized.SetValue(null, false);
+        string parked = ModTranslation.Get("Parked");
+        ((Dictionary<string, string>)typeof(ModTranslation).GetField("s_translations", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        Assert.Equal("C:\\new\\tmp \"x\"\tdone", parked);
+    }
+
+    [Fact]
     public void J2_RegistersTheAirshipsAndTheHelipad()
     {
         using Game game = NewGame();
