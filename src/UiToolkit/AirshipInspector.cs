@@ -62,7 +62,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
 
             Refresh(entity);
         }
-        catch (Exception) { }
+        catch (Exception ex) { Log.Error("[MyAirshipMod] AirshipInspector.SyncToEntity exception: " + ex.Message); }
     }
 
     // ── Localization helper ────────────────────────────────────────────
@@ -283,7 +283,7 @@ public sealed partial class AirshipInspector : BaseInspector<Storage>
                     parked.Add(truck);
             }
         }
-        catch { }
+        catch (Exception ex) { Log.Error("[MyAirshipMod] AirshipInspector.UpdateParkedList exception: " + ex.Message); }
 
         int oldCount = _parkedRows.Count;
         int newCount = parked.Count;
