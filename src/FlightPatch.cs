@@ -38,7 +38,6 @@ namespace MyAirshipMod
             public Transform PropellerL;  // 左侧螺旋桨桨叶
             public Transform PropellerR;  // 右侧螺旋桨桨叶
             public float PropellerAngle;  // 当前螺旋桨旋转角度
-            public bool IsInitialized;    // 是否已初始化（已查找螺旋桨）
             public GameObject Model;      // 查找螺旋桨时的模型（重建后需重新查找）
         }
         
@@ -192,12 +191,11 @@ namespace MyAirshipMod
                 GameObject airship = mb.gameObject;
                 
                 // 初始化：查找螺旋桨桨叶
-                if (!state.IsInitialized || state.Model != airship)
+                if (state.Model != airship)
                 {
                     state.Model = airship;
                     state.PropellerL = FindChild(airship.transform, "Propeller_1B_L");
                     state.PropellerR = FindChild(airship.transform, "Propeller_1B_R");
-                    state.IsInitialized = true;
                 }
 
                 // 根据速度调整旋转速度
