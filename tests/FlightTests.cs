@@ -18,6 +18,13 @@ public class FlightTests
     private static Transform Propeller(DynamicGroundEntityMb mb, string name)
         => mb.gameObject.GetComponentsInChildren<Transform>(true).Single(t => t.name == name);
 
+    /// <summary>The horizontal direction the drawn model faces, rounded.</summary>
+    private static (float x, float z) Facing(DynamicGroundEntityMb mb)
+    {
+        Vector3 facing = mb.transform.rotation * Vector3.forward;
+        return ((float)System.Math.Round(facing.x, 3), (float)System.Math.Round(facing.z, 3));
+    }
+
     [Fact]
     public void J4_AirshipFliesAtHeightTurnedAlongItsTravelAndItsPropellersStopWhenParked()
     {
@@ -30,8 +37,7 @@ public class FlightTests
         game.Tick(4);
         DynamicGroundEntityMb mb = game.Render(airship);
         Assert.Equal(50f, mb.transform.position.y);
-        Vector3 facing = mb.transform.rotation * Vector3.forward;
-        Assert.Equal((1f, 0f), ((float)System.Math.Round(facing.x, 3), (float)System.Math.Round(facing.z, 3)));
+        Assert.Equal((1f, 0f), Facing(mb));
         Assert.NotEqual(Quaternion.identity, Propeller(mb, "Propeller_1B_L").localRotation);
         Assert.NotEqual(Quaternion.identity, Propeller(mb, "Propeller_1B_R").localRotation);
 
@@ -42,8 +48,7 @@ public class FlightTests
         game.Render(airship);
         mb = game.Render(airship);
         Assert.Equal(43f, mb.transform.position.y);
-        facing = mb.transform.rotation * Vector3.forward;
-        Assert.Equal((1f, 0f), ((float)System.Math.Round(facing.x, 3), (float)System.Math.Round(facing.z, 3)));
+        Assert.Equal((1f, 0f), Facing(mb));
         Assert.Equal(Quaternion.identity, Propeller(mb, "Propeller_1B_L").localRotation);
         Assert.Equal(Quaternion.identity, Propeller(mb, "Propeller_1B_R").localRotation);
 

@@ -29,20 +29,25 @@ public class ModTests
     private static string Translated(string cultureName, string english)
     {
         CultureInfo before = CultureInfo.CurrentUICulture;
-        FieldInfo initialized = typeof(ModTranslation).GetField("s_initialized", BindingFlags.NonPublic | BindingFlags.Static);
         try
         {
             CultureInfo.CurrentUICulture = new CultureInfo(cultureName);
-            initialized.SetValue(null, false);
+            ResetTranslations();
             using Game game = NewGame();
             return game.ProtosDb.GetOrThrow<TruckProto>(T1).Strings.Name.TranslatedString + "|" + ModTranslation.Str("x", english).TranslatedString;
         }
         finally
         {
             CultureInfo.CurrentUICulture = before;
-            initialized.SetValue(null, false);
-            ((Dictionary<string, string>)typeof(ModTranslation).GetField("s_translations", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            ResetTranslations();
         }
+    }
+
+    /// <summary>Lets the next game load its translations afresh.</summary>
+    private static void ResetTranslations()
+    {
+        typeof(ModTranslation).GetField("s_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        ((Dictionary<string, string>)typeof(ModTranslation).GetField("s_translations", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
     }
 
     [Fact]
@@ -66,12 +71,10 @@ public class ModTests
         string root = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(root, "translations"));
         File.WriteAllText(Path.Combine(root, "translations", "en.json"), "{ \"Parked\": \"C:\\\\new\\\\tmp \\\"x\\\"\\tdone\" }");
-        FieldInfo initialized = typeof(ModTranslation).GetField("s_initialized", BindingFlags.NonPublic | BindingFlags.Static);
-        initialized.SetValue(null, false);
+        ResetTranslations();
         ModTranslation.Initialize(root);
-        initialized.SetValue(null, false);
         string parked = ModTranslation.Get("Parked");
-        ((Dictionary<string, string>)typeof(ModTranslation).GetField("s_translations", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        ResetTranslations();
         Assert.Equal("C:\\new\\tmp \"x\"\tdone", parked);
     }
 
